@@ -14,7 +14,6 @@
 #include <crypto++/integer.h>
 #include <crypto++/kalyna.h>
 #include <crypto++/modes.h>
-#include <crypto++/nbtheory.h>
 #include <crypto++/osrng.h>
 #include <crypto++/rsa.h>
 #include <crypto++/shake.h>
