@@ -41,15 +41,15 @@ namespace
     }
 
     // Runs data through a Kalyna-256 CBC filter with PKCS#7 padding and returns the result in a
-    // malloc'd buffer.
+    // malloc'd buffer, with the IV in front of it when ivInFront is set.
     template <class Mode>
     int RunDstu(const uint8_t* key, const uint8_t* iv, const uint8_t* data, size_t size, uint8_t** out,
-                size_t* outSize, const uint8_t* prefix)
+                size_t* outSize, bool ivInFront)
     {
         try
         {
             Mode mode(key, DstuSize, iv);
-            std::string result = prefix ? std::string(reinterpret_cast<const char*>(prefix), DstuSize) : "";
+            std::string result(reinterpret_cast<const char*>(iv), ivInFront ? DstuSize : 0);
             CryptoPP::StringSource(data, size, true,
                 new CryptoPP::StreamTransformationFilter(mode, new CryptoPP::StringSink(result),
                     CryptoPP::BlockPaddingSchemeDef::PKCS_PADDING));
@@ -137,7 +137,7 @@ int dstu7624256Encrypt(const uint8_t* key, const uint8_t* msg, size_t msgLen, ui
     uint8_t iv[DstuSize];
     CryptoPP::AutoSeededRandomPool rng;
     rng.GenerateBlock(iv, DstuSize);
-    return RunDstu<CryptoPP::CBC_Mode<CryptoPP::Kalyna256>::Encryption>(key, iv, msg, msgLen, encMsg, encMsgLen, iv);
+    return RunDstu<CryptoPP::CBC_Mode<CryptoPP::Kalyna256>::Encryption>(key, iv, msg, msgLen, encMsg, encMsgLen, true);
 }
 
 int dstu7624256Decrypt(const uint8_t* key, const uint8_t* encMsg, size_t encMsgLen, uint8_t** msg, size_t* msgLen)
@@ -145,7 +145,7 @@ int dstu7624256Decrypt(const uint8_t* key, const uint8_t* encMsg, size_t encMsgL
     if (encMsgLen < 2 * DstuSize || encMsgLen % DstuSize != 0) return ErrInvalidArgument;
 
     return RunDstu<CryptoPP::CBC_Mode<CryptoPP::Kalyna256>::Decryption>(key, encMsg, encMsg + DstuSize,
-        encMsgLen - DstuSize, msg, msgLen, nullptr);
+        encMsgLen - DstuSize, msg, msgLen, false);
 }
 
 }
