@@ -319,13 +319,13 @@ internal class Cipher : IDisposable
     }
 
     /// <summary>
-    ///     Звільняє пам`ять від функцій з бібліотеки.
+    ///     Бібліотеку не звільняє: вона спільна для всього процесу.
     /// </summary>
     public void Dispose()
     {
-        // The handle is static, so disposing any instance releases the module for the whole
-        // process, not just for this object.
-        if (libraryHandle != IntPtr.Zero) NativeLibrary.Free(libraryHandle);
+        // The handle and the delegates bound to its exports are static and are never bound again,
+        // so the module stays loaded for the whole process. Freeing it here would leave every
+        // other call, in this or any other instance, pointing into an unloaded module.
     }
 
     /// <summary>

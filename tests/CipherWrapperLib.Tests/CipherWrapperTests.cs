@@ -71,4 +71,16 @@ public class CipherWrapperTests
         Assert.NotEqual(0, CipherWrapper.Dstu7624256Decrypt(key, encMessage, out message));
         Assert.Empty(message);
     }
+
+    [Fact]
+    public void Dispose_LeavesTheSharedModuleLoaded()
+    {
+        // Cipher is internal; a second instance, disposed twice, must not break the wrapper's.
+        var type = typeof(CipherWrapper).Assembly.GetType("CipherWrapperLib.Cipher");
+        var cipher = (IDisposable)Activator.CreateInstance(type, nonPublic: true);
+        cipher.Dispose();
+        cipher.Dispose();
+
+        Assert.Equal(0, CipherWrapper.ComputeHash(Message, out _, new byte[512]));
+    }
 }
