@@ -365,7 +365,7 @@ internal class Cipher : IDisposable
 
         var os = isLinux ? "Linux" : "Windows";
         var arch = isX64 ? "x64" : "x86";
-        var prefix = isLinux ? "so" : "dll";
+        var extension = isLinux ? "so" : "dll";
         // This is the module that gets loaded: CipherWrapperCppLib_x64.dll on Windows x64,
         // CipherWrapperCppLib.dll on Windows x86, or libCipherWrapperLinux.so on Linux.
         var libName = isLinux ? "libCipherWrapperLinux" : "CipherWrapperCppLib" + (isX64 ? "_x64" : string.Empty);
@@ -381,8 +381,8 @@ internal class Cipher : IDisposable
 
         // For Linux x64 this gives {dir}/CipherLibs/Linux/x64/libCCPPLib-linux.so. Index 0 is the
         // file that gets copied, and index 1 is the file that LoadLibrary loads.
-        var cipherLibAssemblyPath = $"{currentPath}/CipherLibs/{os}/{arch}/{libName2}.{prefix}";
-        var cipherLibPath = $"{currentPath}/CipherLibs/{os}/{arch}/{libName}.{prefix}";
+        var cipherLibAssemblyPath = $"{currentPath}/CipherLibs/{os}/{arch}/{libName2}.{extension}";
+        var cipherLibPath = $"{currentPath}/CipherLibs/{os}/{arch}/{libName}.{extension}";
 
         return [cipherLibAssemblyPath, cipherLibPath];
     }
