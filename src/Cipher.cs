@@ -371,7 +371,7 @@ internal class Cipher : IDisposable
         var libName = isLinux ? "libCipherWrapperLinux" : "CipherWrapperCppLib" + (isX64 ? "_x64" : string.Empty);
         // On Linux this second module is only copied by CopyLinuxLib and never loaded here. On
         // Windows the name is built but not used.
-        var libName2 = isLinux ? "libCCPPLib-linux" : "CCPPLib";
+        var ccppLibName = isLinux ? "libCCPPLib-linux" : "CCPPLib";
 
         // Windows resolves paths from the folder of the process executable, and other systems from
         // the folder of this assembly.
@@ -381,10 +381,10 @@ internal class Cipher : IDisposable
 
         // For Linux x64 this gives {dir}/CipherLibs/Linux/x64/libCCPPLib-linux.so. Index 0 is the
         // file that gets copied, and index 1 is the file that LoadLibrary loads.
-        var cipherLibAssemblyPath = $"{currentPath}/CipherLibs/{os}/{arch}/{libName2}.{extension}";
+        var ccppLibPath = $"{currentPath}/CipherLibs/{os}/{arch}/{ccppLibName}.{extension}";
         var cipherLibPath = $"{currentPath}/CipherLibs/{os}/{arch}/{libName}.{extension}";
 
-        return [cipherLibAssemblyPath, cipherLibPath];
+        return [ccppLibPath, cipherLibPath];
     }
 
     /// <summary>
